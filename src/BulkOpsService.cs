@@ -203,12 +203,12 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
     }
 
     /// <summary>
-    /// Same flow as BulkInsertAsync. The read gets the same materialized list the before hooks saw,
-    /// and the after hooks receive that list too.
+    /// Same flow as BulkInsertAsync, but the caller's own list, never a copy, goes to the hooks and
+    /// the read, so the read entities reach the caller.
     /// </summary>
     public async Task BulkReadAsync<T>(
         TDbContext context,
-        IEnumerable<T> entities,
+        IList<T> entities,
         BulkOpsConfig? config = null,
         CancellationToken cancellationToken = default) where T : class
     {
@@ -219,7 +219,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         }
 
         config ??= new BulkOpsConfig();
-        IList<T> materialized = entities as IList<T> ?? [.. entities];
+        IList<T> materialized = entities;
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
         var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
 

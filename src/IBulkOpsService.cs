@@ -10,7 +10,7 @@ namespace Solrabex.EFCore.BulkExtensions;
 /// lets a service built for a base context type be used where one for a derived context is
 /// expected. Each method takes the context per call rather than holding one, so the caller owns its
 /// lifetime and transaction. A null config leaves settings to the implementation, and every
-/// operation honours the cancellation token. BulkReadAsync fills the passed entities from the
+/// operation honours the cancellation token. BulkReadAsync fills the passed list from the
 /// database rather than returning new ones, which is why it returns a bare Task.
 /// BulkInsertOrUpdateOrDeleteAsync treats the given set as the full desired state, so rows absent
 /// from it may be deleted; an empty set can therefore remove everything in scope.
@@ -82,7 +82,7 @@ public interface IBulkOpsService<in TDbContext> where TDbContext : DbContext
     /// <param name="cancellationToken"></param>
     /// <typeparam name="T"></typeparam>
     /// <returns></returns>
-    Task BulkReadAsync<T>(TDbContext context, IEnumerable<T> entities, BulkOpsConfig? config = null, CancellationToken cancellationToken = default) where T : class;
+    Task BulkReadAsync<T>(TDbContext context, IList<T> entities, BulkOpsConfig? config = null, CancellationToken cancellationToken = default) where T : class;
 
     /// <summary>
     /// 批量保存数据库框架内修改的实体（已经修改了的属性，必须先赋值给context.Attach(obj).State，再调用此方法）

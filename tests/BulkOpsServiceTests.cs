@@ -93,6 +93,18 @@ public sealed class BulkOpsServiceTests : IDisposable
     }
 
     [Theory, InlineData(true), InlineData(false)]
+    public async Task Read_with_ReplaceReadEntities_puts_the_read_rows_in_the_callers_list(bool intercepted)
+    {
+        var (context, bulk, _) = Start(intercepted);
+        Seed(context);
+        List<Item> items = [new Item { Id = 3 }, new Item { Id = 1 }];
+
+        await bulk.BulkReadAsync(context, items, new BulkOpsConfig { ReplaceReadEntities = true });
+
+        Assert.Equal(["1 a 1", "3 c 3"], items.Select(Row));
+    }
+
+    [Theory, InlineData(true), InlineData(false)]
     public async Task SaveChanges_saves_what_the_context_tracks(bool intercepted)
     {
         var (context, bulk, _) = Start(intercepted);

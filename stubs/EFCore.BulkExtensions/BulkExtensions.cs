@@ -2,8 +2,9 @@
  * Stands in for the EFCore.BulkExtensions package, which the NuGet registry here does not serve.
  * It holds only what Solrabex.EFCore.BulkExtensions calls. Each bulk call does its work through
  * EF Core on the context's own database and leaves the given entities untracked. Of the settings,
- * only UpdateByProperties is applied: it names the properties that match a given entity to its
- * stored row, the primary key when it names none. The other settings are carried and not applied.
+ * only UpdateByProperties and ReplaceReadEntities are applied: the first names the properties that
+ * match a given entity to its stored row, the primary key when it names none; the second is below.
+ * The other settings are carried and not applied.
  */
 using System.Data;
 using System.Data.Common;
@@ -84,13 +85,23 @@ public static class DbContextBulkExtensions
 
     /// <summary>
     /// Each given entity takes the values of its stored row, key included; an unmatched one stays
-    /// as it is.
+    /// as it is. With ReplaceReadEntities, the list instead holds every row that a given entity
+    /// matches, in table order.
     /// </summary>
-    public static async Task BulkReadAsync<T>(this DbContext context, IEnumerable<T> entities, BulkConfig? bulkConfig = null, CancellationToken cancellationToken = default) where T : class
+    public static async Task BulkReadAsync<T>(this DbContext context, IList<T> entities, BulkConfig? bulkConfig = null, CancellationToken cancellationToken = default) where T : class
     {
         var entityType = context.Model.FindEntityType(typeof(T))!;
         var matchBy = MatchProperties(entityType, bulkConfig);
         List<T> rows = await context.Set<T>().AsNoTracking().ToListAsync(cancellationToken);
+
+        if (bulkConfig?.ReplaceReadEntities == true)
+        {
+            List<T> read = [.. rows.Where(row => entities.Any(entity => Matches(matchBy, row, entity)))];
+            entities.Clear();
+            foreach (var row in read)
+                entities.Add(row);
+            return;
+        }
 
         foreach (var entity in entities)
             if (rows.FirstOrDefault(row => Matches(matchBy, row, entity)) is { } row)
