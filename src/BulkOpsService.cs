@@ -8,7 +8,7 @@
  */
 using EFCore.BulkExtensions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 
 namespace Solrabex.EFCore.BulkExtensions;
 
@@ -65,7 +65,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         // Starts unsuppressed. Each hook receives the previous hook's result and returns the one
         // the next hook sees, so a suppression stays in force unless a later hook returns an
         // unsuppressed result.
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkInsertingAsync(eventData, result, cancellationToken);
@@ -99,7 +99,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         config ??= new BulkOpsConfig();
         IList<T> materialized = entities as IList<T> ?? [.. entities];
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkUpdatingAsync(eventData, result, cancellationToken);
@@ -130,7 +130,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         config ??= new BulkOpsConfig();
         IList<T> materialized = entities as IList<T> ?? [.. entities];
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkDeletingAsync(eventData, result, cancellationToken);
@@ -160,7 +160,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         config ??= new BulkOpsConfig();
         IList<T> materialized = entities as IList<T> ?? [.. entities];
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkInsertOrUpdatingAsync(eventData, result, cancellationToken);
@@ -190,7 +190,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         config ??= new BulkOpsConfig();
         IList<T> materialized = entities as IList<T> ?? [.. entities];
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkInsertOrUpdateOrDeletingAsync(eventData, result, cancellationToken);
@@ -221,7 +221,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         config ??= new BulkOpsConfig();
         IList<T> materialized = entities;
         var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkReadingAsync(eventData, result, cancellationToken);
@@ -251,7 +251,7 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
             return;
         }
 
-        var result = new Microsoft.EntityFrameworkCore.Diagnostics.InterceptionResult();
+        var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkSavingChangesAsync(context, result, cancellationToken);
@@ -267,8 +267,8 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
     /// Returns null for a null config; otherwise it builds a new library config on each call, with
     /// every setting copied across.
     /// </summary>
-    private static global::EFCore.BulkExtensions.BulkConfig? ToEfConfig(BulkOpsConfig? config) =>
-        config is null ? null : new global::EFCore.BulkExtensions.BulkConfig
+    private static BulkConfig? ToEfConfig(BulkOpsConfig? config) =>
+        config is null ? null : new BulkConfig
         {
             // Two settings are reshaped rather than copied. A null BatchSize becomes 0 (null gives
             // 0, 500 stays 500). The OnConflictUpdateWhereSql string becomes a function that
