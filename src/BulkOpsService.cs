@@ -219,15 +219,14 @@ public class BulkOpsService<TDbContext> : IBulkOpsService<TDbContext> where TDbC
         }
 
         config ??= new BulkOpsConfig();
-        IList<T> materialized = entities;
-        var eventData = new BulkOpsEventData<TDbContext, T>(context, materialized, config);
+        var eventData = new BulkOpsEventData<TDbContext, T>(context, entities, config);
         var result = new InterceptionResult();
 
         foreach (var interceptor in _interceptors)
             result = await interceptor.BulkReadingAsync(eventData, result, cancellationToken);
 
         if (!result.IsSuppressed)
-            await context.BulkReadAsync(materialized, ToEfConfig(eventData.Config), cancellationToken: cancellationToken);
+            await context.BulkReadAsync(entities, ToEfConfig(eventData.Config), cancellationToken: cancellationToken);
 
         foreach (var interceptor in _interceptors)
             await interceptor.BulkReadedAsync(eventData, cancellationToken);
