@@ -1,7 +1,4 @@
-using System.Collections;
-using EFCore.BulkExtensions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Solrabex.EFCore.BulkExtensions;
 
